@@ -198,6 +198,12 @@ public class JobTests : PluginTest
         Assert.Equal("Astrid\t1", Player.m_customData[PlayersKey]);
         Assert.Contains(camp, Minimap.m_pins);
 
+        // An untracked home is left alone.
+        Player.m_customData[HomeKey] = "0";
+        Click(KeyCode.Mouse1, new Vector3(-3000f, 0f, 3000f));
+        Assert.Equal(5, Messages.Count);
+        Assert.Equal("0", Player.m_customData[HomeKey]);
+
         // Without the track key the game's own right click removes the pin.
         Click(KeyCode.Mouse1, camp.m_pos, trackKey: false);
         Assert.DoesNotContain(camp, Minimap.m_pins);
@@ -221,6 +227,9 @@ public class JobTests : PluginTest
         Minimap.AddPin(PortalAt, Minimap.PinType.Icon0, "Portal");
         Frame();
         Assert.Equal(new[] { "3.0 km" }, EdgeLabels());
+        Plugin.TrackHomeByDefault.Value = false;
+        Frame();
+        Assert.Empty(EdgeLabels());
 
         ZNet.instance.m_worldUID = StandInWorld.WorldUID;
         NewMinimap();

@@ -35,6 +35,27 @@ public class RuleTests : PluginTest
     }
 
     [Fact]
+    public void EdgeMarker_SettingsSwitchItsParts()
+    {
+        Minimap.AddPin(new Vector3(850f, 0f, 0f), Minimap.PinType.Icon0, "Portal");
+        AddPlayer("Astrid", new Vector3(0f, 30f, -12300f));
+        Player.m_customData[PinsKey] = "0|850|0|3";
+        Player.m_customData[PlayersKey] = "Astrid\t3";
+        Plugin.ShowIcon.Value = false;
+        Plugin.ShowArrow.Value = false;
+        Plugin.ShowPlayerNames.Value = false;
+        Frame();
+        Assert.False(EdgeView(0).Icon.gameObject.activeSelf);
+        Assert.False(EdgeView(0).Arrow.gameObject.activeSelf);
+        Assert.Equal(new[] { "850 m", "12.3 km" }, EdgeLabels());
+
+        Plugin.ShowPlayerNames.Value = true;
+        Plugin.ShowDistance.Value = false;
+        Frame();
+        Assert.Equal(new[] { "Astrid" }, EdgeLabels());
+    }
+
+    [Fact]
     public void Click_NearestOfPlayerHomeAndPinWins()
     {
         Minimap.AddPin(new Vector3(1000f, 0f, 0f), Minimap.PinType.Icon0, "Portal");
