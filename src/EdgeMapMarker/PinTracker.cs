@@ -126,17 +126,17 @@ namespace EdgeMapMarker
         /// <summary>Where the home marker is drawn.</summary>
         private static MarkerViews GetHomeViews()
         {
-            var stored = Player.m_localPlayer;
-            if (stored != null)
+            var player = Player.m_localPlayer;
+            if (player != null)
             {
-                if (stored.m_customData.TryGetValue(HomeKey, out string value))
+                if (player.m_customData.TryGetValue(HomeKey, out string value))
                 {
                     // "0" explicitly means untracked; other stored values go through Parse, so bad
                     // data shows home on both views.
                     return value == "0" ? MarkerViews.None : MarkerViewsExtensions.Parse(value);
                 }
                 // The older key stored only on or off, "1" meaning shown on both views.
-                if (stored.m_customData.TryGetValue(LegacyHomeKey, out string legacy))
+                if (player.m_customData.TryGetValue(LegacyHomeKey, out string legacy))
                 {
                     return legacy == "1" ? MarkerViews.Both : MarkerViews.None;
                 }
@@ -361,11 +361,11 @@ namespace EdgeMapMarker
                     PlayerTracker.Toggle(minimap, playerName);
                     break;
                 case ClickKind.Home:
-                    // Despite its name, this is true when home is currently untracked, so the
-                    // toggle turns tracking on with both views.
-                    bool wasTracked = GetHomeViews() == MarkerViews.None;
-                    SetHomeViews(wasTracked ? MarkerViews.Both : MarkerViews.None);
-                    ShowMessage(wasTracked
+                    // True when home is currently untracked, so the toggle turns tracking on
+                    // with both views.
+                    bool wasUntracked = GetHomeViews() == MarkerViews.None;
+                    SetHomeViews(wasUntracked ? MarkerViews.Both : MarkerViews.None);
+                    ShowMessage(wasUntracked
                             ? "Tracking: Home (" + MarkerViews.Both.Describe() + ")"
                             : "Stopped tracking: Home",
                         minimap.GetSprite(Minimap.PinType.Bed));
