@@ -60,11 +60,11 @@ namespace EdgeMapMarker
             // valid until the next call.
             PinTracker.GetTargets(__instance, Targets);
 
-            var miniMapTF = __instance.m_mapImageSmall;
-            Rect miniMapSize = miniMapTF.rectTransform.rect;
+            var mapImage = __instance.m_mapImageSmall;
+            Rect mapRect = mapImage.rectTransform.rect;
             // Positions below are measured from the minimap centre, so halfSize converts between
             // corner-based and centre-based coordinates.
-            Vector2 halfSize = new Vector2(miniMapSize.width / 2f, miniMapSize.height / 2f);
+            Vector2 halfSize = new Vector2(mapRect.width / 2f, mapRect.height / 2f);
             float scale = Plugin.MarkerScale.Value;
             Vector3 scaleVector = new Vector3(scale, scale, 1f);
 
@@ -77,7 +77,7 @@ namespace EdgeMapMarker
                 }
 
                 __instance.WorldToMapPoint(target.Position, out float mapX, out float mapY);
-                Vector2 pos = __instance.MapPointToLocalGuiPos(mapX, mapY, miniMapTF.uvRect, miniMapSize);
+                Vector2 pos = __instance.MapPointToLocalGuiPos(mapX, mapY, mapImage.uvRect, mapRect);
                 // Offset from the minimap centre; a target is off the edge when either component
                 // exceeds the half size on that axis.
                 Vector2 offset = pos - halfSize;
@@ -195,9 +195,7 @@ namespace EdgeMapMarker
             // Pooled views were children of the old root and went with it, so the pool is emptied
             // before a new root is built.
             Views.Clear();
-            _root = new GameObject("EdgeMapMarker",
-                    typeof(RectTransform)).transform
-                .GetComponent<RectTransform>();
+            _root = (RectTransform)new GameObject("EdgeMapMarker", typeof(RectTransform)).transform;
             // Parented under the small map's pin root so markers share its coordinate space and
             // draw with the pins; the stretch anchors below make it cover the whole map.
             _root.SetParent(minimap.m_pinRootSmall, false);
@@ -212,7 +210,7 @@ namespace EdgeMapMarker
             var view = new MarkerView();
             // The prefab's anchors are copied onto the arrow and label so all three share one
             // anchoredPosition space.
-            var pinSize = (RectTransform)minimap.m_pinPrefab.transform;
+            var pinRect = (RectTransform)minimap.m_pinPrefab.transform;
 
             GameObject pin = UnityEngine.Object.Instantiate(minimap.m_pinPrefab, _root);
             pin.name = "Icon";
@@ -231,7 +229,7 @@ namespace EdgeMapMarker
             {
                 _arrowSprite = CreateArrowSprite();
             }
-            GameObject arrow = NewChild("Arrow", _root, pinSize);
+            GameObject arrow = NewChild("Arrow", _root, pinRect);
             var image = arrow.AddComponent<Image>();
             image.sprite = _arrowSprite;
             image.raycastTarget = false;
@@ -239,7 +237,7 @@ namespace EdgeMapMarker
             view.Arrow = (RectTransform)arrow.transform;
             view.Arrow.sizeDelta = new Vector2(ArrowSize, ArrowSize);
 
-            GameObject distance = NewChild("Distance", _root, pinSize);
+            GameObject distance = NewChild("Distance", _root, pinRect);
             view.Label = distance.AddComponent<TextMeshProUGUI>();
             view.Label.font = minimap.m_biomeNameSmall.font;
             view.Label.fontSharedMaterial = minimap.m_biomeNameSmall.fontSharedMaterial;
