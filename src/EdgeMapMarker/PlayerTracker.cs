@@ -138,8 +138,7 @@ internal static class PlayerTracker
         // FNV-1a 32-bit offset basis and prime; the uint multiply wraps on overflow by design.
         var hash = 2166136261u;
         // Lower-cased so names differing only in case get the same colour.
-        var lower = name.ToLowerInvariant();
-        foreach (var c in lower)
+        foreach (var c in name.ToLowerInvariant())
         {
             hash = (hash ^ c) * 16777619u;
         }
